@@ -54,7 +54,7 @@ namespace pxs_cal
 		private System.Windows.Forms.ToolStripMenuItem saveAsToolStripMenuItem;
 		private System.Windows.Forms.ToolStripMenuItem manualENGToolStripMenuItem;
 		private System.Windows.Forms.ToolStripMenuItem manualJAPANESEToolStripMenuItem;
-		private ResourceManager _srm;
+		private System.Resources.ResourceManager _srm;
 		private MenuStrip menuStrip1;
 		private ToolStripMenuItem fileToolStripMenuItem;
 		private ToolStripMenuItem exitToolStripMenuItem;
@@ -906,6 +906,30 @@ namespace pxs_cal
 			MessageBox.Show("DORVATIX PWR-01 Calibration " + Application.ProductVersion + "\n" +
 				"(c)2017 DORVATIX ELECTRONICS, CORP."
 				);
+			GC.KeepAlive(this);
+		}
+
+		private void manualENGToolStripMenuItem_Click(object sender, System.EventArgs e)
+		{
+			this.open_manual("manual_en.txt");
+		}
+
+		private void manualJAPANESEToolStripMenuItem_Click(object sender, System.EventArgs e)
+		{
+			this.open_manual("manual_ja.txt");
+		}
+
+		private void open_manual(String fileName)
+		{
+			try
+			{
+				// The system's viewer opens the manual that is installed beside the program.
+				System.Diagnostics.Process.Start(Path.Combine(Application.StartupPath, fileName));
+			}
+			catch(System.ComponentModel.Win32Exception ue)
+			{
+				MessageBox.Show(ue.Message,"error 0x" + Convert.ToString(ue.ErrorCode ,16));
+			}
 			GC.KeepAlive(this);
 		}
 

@@ -1083,14 +1083,15 @@ namespace pxs_cal
 					catch(XmlException)
 					{
 						MessageBox.Show(_srm.GetString("Msg_Err_Xml_BadFormat").Replace("\\n","\r\n"),this.appname,MessageBoxButtons.OK);
+						return;
 					}
 					finally
 					{
 						reader.Close();
 					}
 				}
-				// A file that failed to parse, or has no Signature element, also ends here, so
-				// nothing is sent to the device.
+				// A file that failed to parse has ended above; one with no Signature element ends
+				// here, so nothing is sent to the device.
 				if (cData._signature != "PWX")
 				{
 					MessageBox.Show(_srm.GetString("Msg_Err_Xml_BadFormat").Replace("\\n","\r\n"),this.appname,MessageBoxButtons.OK);

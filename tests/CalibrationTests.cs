@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Xml;
+using Ivi.Visa.Interop;
 using pxs_cal;
 using Xunit;
 
@@ -77,6 +78,9 @@ public class CalibrationTests : IDisposable
 		((Button)Ui.Find(form, "btnSet")).PerformClick();
 		Assert.Equal("-32767", Ui.Query(Ui.Lan, ":CAL:ADC:VOLT:GAIN?"));
 		Assert.Equal("-32767", Ui.Find(form, "txtCalVal").Text);
+		Ui.Find(form, "txtCalVal").Text = "abc";
+		Assert.Equal(new[] { "Valid Range : -32767 ~ 32767" }, Ui.Answer(() => ((Button)Ui.Find(form, "btnSet")).PerformClick(), DialogResult.OK));
+		Assert.Equal("-32767", Ui.Query(Ui.Lan, ":CAL:ADC:VOLT:GAIN?"));
 	}
 
 	[Fact]
@@ -161,6 +165,25 @@ public class CalibrationTests : IDisposable
 			Assert.Equal(new[] { bad }, Ui.Answer(() => Ui.Menu(form, "openToolStripMenuItem"), file, DialogResult.OK, DialogResult.No));
 		}
 		Assert.Equal(sent, Sent().Length);
+	}
+
+	[Fact]
+	public void InstrumentErrorsAreShownAndABackupIsNotWrittenWithoutTheValues()
+	{
+		// This instrument does not answer :VOLT? MAX while the window opens.
+		Ui.List(Ui.Lan + Ui.PwrIsr, "TCPIP0::localhost::inst3::INSTR | DORVATIX,PWR-01-60,{0},1.00 | ISR |  | 21 | 10.5");
+		Assert.Contains("timeout", Ui.Answer(() => Ui.Open("TCPIP0::localhost::inst3::INSTR"), DialogResult.OK).Single());
+
+		Form1 form = Ui.Open(Ui.Lan);
+		// The instrument is lost: its session ends.
+		((IFormattedIO488)Ui.Field(form, "_fmt488")).IO.Close();
+		string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+		Assert.Contains("session closed", Ui.Answer(() => Ui.Menu(form, "saveAsToolStripMenuItem"), file, DialogResult.OK).Single());
+		Assert.False(File.Exists(file));
+		File.WriteAllText(file, "<PxsCalData><Signature>PWX</Signature><DAC><VoltageGain>5</VoltageGain></DAC></PxsCalData>");
+		var shown = Ui.Answer(() => Ui.Menu(form, "openToolStripMenuItem"), file, DialogResult.Yes, DialogResult.OK);
+		Assert.Equal(2, shown.Count);
+		Assert.Contains("session closed", shown[1]);
 	}
 
 	[Fact]

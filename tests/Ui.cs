@@ -78,7 +78,7 @@ static class Ui
 		return shown;
 	}
 
-	static object Field(object target, string name)
+	public static object Field(object target, string name)
 	{
 		for (Type type = target.GetType(); type != null; type = type.BaseType)
 		{

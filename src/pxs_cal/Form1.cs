@@ -86,9 +86,9 @@ namespace pxs_cal
 			//
 			InitializeComponent();
 			
-            // If a COM call fails here, the fields that have not been set yet stay at their
-            // defaults. The setup strings below would then carry 0 V / 0 A, and the model and
-            // serial would be null.
+            // If a COM call fails here, its error is shown and the fields that have not been set
+            // yet stay at their defaults. The setup strings below would then carry 0 V / 0 A, and
+            // the model and serial would be null.
             try
             {
                 if (_fmt488.IO != null)
@@ -152,8 +152,9 @@ namespace pxs_cal
                 }
 
             }
-            catch (COMException)
+            catch (COMException ue)
             {
+                MessageBox.Show(ue.Message,"error 0x" + Convert.ToString(ue.ErrorCode ,16));
             }
             string[] args = Environment.GetCommandLineArgs();
 			// main commanline contains application directory , excutable name and arguments.
@@ -803,7 +804,12 @@ namespace pxs_cal
 			if (sel >= 0)
 			{
 				ci = (CalItem)calItems[sel];
-				cal =Convert.ToInt32(txtCalVal.Text);
+				// A value that is not a whole number shows the valid range and is not sent.
+				if (!Int32.TryParse(txtCalVal.Text, out cal))
+				{
+					MessageBox.Show(lblRangeHelp.Text, appname);
+					return;
+				}
 				ci._calval = cal;
 				min = ci._minval;
 				// The typed value is clamped into the item's valid range before it is sent. For
@@ -1140,8 +1146,9 @@ namespace pxs_cal
 						_fmt488.WriteString(":CAL:ADC:CURR:GAIN ",false);
 						_fmt488.WriteNumber(cData._adc_curr._gain,IEEEASCIIType.ASCIIType_I4, true);
 					}
-					catch(COMException)
+					catch(COMException uc)
 					{
+						MessageBox.Show(uc.Message,"error 0x" + Convert.ToString(uc.ErrorCode ,16));
 					}
 				}
 			}
@@ -1164,8 +1171,7 @@ namespace pxs_cal
 
 			try
 			{
-				// If any query fails, the remaining fields keep their defaults and the file is
-				// still written with them.
+				// If any query fails, its error is shown and no file is written.
 				_fmt488.WriteString(":CAL:DAC:VOLT:OFFS?");
 				cData._dac_volt._offset = Convert.ToInt32(_fmt488.ReadNumber(IEEEASCIIType.ASCIIType_I4, true));
 				_fmt488.WriteString(":CAL:DAC:VOLT:GAIN?");
@@ -1191,10 +1197,11 @@ namespace pxs_cal
 				_fmt488.WriteString(":CAL:ADC:CURR:GAIN?");
 				cData._adc_curr._gain = Convert.ToInt32(_fmt488.ReadNumber(IEEEASCIIType.ASCIIType_I4, true));
 			}
-			catch(COMException)
+			catch(COMException uc)
 			{
+				MessageBox.Show(uc.Message,"error 0x" + Convert.ToString(uc.ErrorCode ,16));
+				return;
 			}
-                // The file is written even when the device queries failed.
                 XmlTextWriter textWriter = new XmlTextWriter(fileName,System.Text.Encoding.UTF8);
 				textWriter.WriteStartDocument();
 				textWriter.WriteStartElement("PxsCalData");

@@ -150,7 +150,8 @@ namespace Ivi.Visa.Interop
 					{
 						string key = header.TrimEnd('?');
 						string value;
-						if (argument.ToUpperInvariant() == "MAX" && _max.TryGetValue(key, out value)) replies.Add(value);
+						// A maximum left empty in the list is a query that the instrument does not answer.
+						if (argument.ToUpperInvariant() == "MAX" && _max.TryGetValue(key, out value)) { if (value.Length > 0) replies.Add(value); }
 						else if (_settings.TryGetValue(key, out value) || _cal.TryGetValue(key, out value)) replies.Add(value);
 					}
 					else if (_settings.ContainsKey(header)) _settings[header] = argument;

@@ -203,7 +203,7 @@ namespace pxs_cal
 			try
 			{
 			    // "?*" lists every VISA resource, and filtering happens below. If the lookup
-			    // throws, the list stays empty and Proceed keeps its earlier state.
+			    // throws, the list stays empty and Proceed is disabled.
 			    resources = (object[])rm.FindRsrc("?*");
 			}
 			catch(System.Runtime.InteropServices.COMException)
@@ -212,6 +212,7 @@ namespace pxs_cal
 				// The resource text stores line breaks as a literal backslash-n.
 				MessageBox.Show(this._srm.GetString("Msg_Err_VisaNotFound").Replace("\\n","\r\n"),
 					sResourceName,MessageBoxButtons.OK);
+				btnProceed.Enabled = false;
 				return;
 			}			
 			for(int i = 0; i < resources.Length; i++)
@@ -251,6 +252,7 @@ namespace pxs_cal
 				string sResourceName = this._srm.GetString("AppName");
 				MessageBox.Show(this._srm.GetString("Msg_Err_VisaNotFound").Replace("\\n","\r\n"),
 					sResourceName,MessageBoxButtons.OK);
+				btnProceed.Enabled = false;
 				return;
 			}			
 			for(int i = 0; i < resources.Length; i++)

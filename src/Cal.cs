@@ -20,9 +20,9 @@ class CalItem
     /// <summary>
     /// minval and maxval are stored as given; no check that minval is not above maxval.
     /// </summary>
-    public CalItem(int YourIndex, string title, string setup_cmd, string cal_cmd, string description, string instruction, int minval, int maxval)
+    public CalItem(int index, string title, string setup_cmd, string cal_cmd, string description, string instruction, int minval, int maxval)
     {
-        _myIndex = YourIndex;
+        _myIndex = index;
         _title = title;
         _setup_cmd = setup_cmd;
         _cal_cmd = cal_cmd;

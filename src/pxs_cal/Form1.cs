@@ -183,15 +183,15 @@ namespace pxs_cal
 
             V = _maxvolt;
 			I = _maxcurr;
-			String ol = String.Format(":OUTP 0;:VOLT {0:F};:CURR {1:F}", V, I);
+			String o1 = String.Format(":OUTP 0;:VOLT {0:F};:CURR {1:F}", V, I);
 			if (_hasIsrOption)
 			{
-				ol += ";:RES 0";
+				o1 += ";:RES 0";
             }
 			// DAC items take unsigned values from 0 to 65535. ADC items below take signed values
 			// from -32767 to 32767.
 			calItems[0] = new CalItem(      0 , "VOLTAGE SET (GAIN)" , 
-				ol,":CAL:DAC:VOLT:GAIN",
+				o1,":CAL:DAC:VOLT:GAIN",
 				String.Format(_srm.GetString("dd" + 0.ToString()),V) ,String.Format(_srm.GetString("ii" + 0.ToString()),V) , 
 				0,65535);
 
@@ -312,8 +312,8 @@ namespace pxs_cal
 
 			appname = _srm.GetString("AppName");
 			sel = -1;
-            // The caller stays hidden for the life of this form. It is closed from gw during
-            // Dispose.
+            // The caller stays hidden for the life of this form. It is closed from dispose_resources
+            // during Dispose.
             caller.Hide();
 			GC.KeepAlive(this);
 		}
@@ -322,7 +322,7 @@ namespace pxs_cal
         /// This closes the instrument session, disposes the designer components and closes the
         /// caller form. It is called only when disposing.
         /// </summary>
-        void gw()
+        void dispose_resources()
         {
 			if (_fmt488.IO != null)
 			{
@@ -1278,7 +1278,7 @@ namespace pxs_cal
             {
                 // base.Dispose runs in the finally block, so the form is still disposed even if
                 // closing the session throws.
-                try { gw(); }
+                try { dispose_resources(); }
                 finally { base.Dispose(true); }
             }
             else

@@ -688,7 +688,7 @@ namespace pxs_cal
 
 			for(i=0;i<calItems.Length;i++)
 			{
-				CalItem ci = (CalItem)calItems[i];
+				CalItem ci = calItems[i];
 				lstDaItems.Items.Add(ci._title);
 			}
 			String rg;
@@ -737,7 +737,7 @@ namespace pxs_cal
 
 		private void prepare_cal_setup()
 		{
-			CalItem ci = (CalItem)calItems[sel];
+			CalItem ci = calItems[sel];
 			int val;
 			String rg,cmd;
 	
@@ -773,7 +773,7 @@ namespace pxs_cal
 
 		private void set_cal_data()
 		{
-			CalItem ci = (CalItem)calItems[sel];
+			CalItem ci = calItems[sel];
 			try
 			{
 				int val;
@@ -803,7 +803,7 @@ namespace pxs_cal
 			int max,min,cal;
 			if (sel >= 0)
 			{
-				ci = (CalItem)calItems[sel];
+				ci = calItems[sel];
 				// A value that is not a whole number shows the valid range and is not sent.
 				if (!Int32.TryParse(txtCalVal.Text, out cal))
 				{
@@ -833,7 +833,7 @@ namespace pxs_cal
 			int min,oCal,cal,step;
 			if (sel >= 0)
 			{
-				ci = (CalItem)calItems[sel];
+				ci = calItems[sel];
 				if (!chkFineAdj.Checked)
 				{
 					// A coarse step is 10 counts and a fine step is 1. Stepping down by 10 from 3
@@ -863,7 +863,7 @@ namespace pxs_cal
 			int max,oCal,cal,step;
 			if (sel >= 0)
 			{
-				ci = (CalItem)calItems[sel];
+				ci = calItems[sel];
 
 				if (!chkFineAdj.Checked)
 				{

@@ -199,12 +199,12 @@ namespace pxs_cal
 		{
 
 			cboVisaAddress.Items.Clear();
-			object[] resources = new Object[1];
+			string[] resources;
 			try
 			{
 			    // "?*" lists every VISA resource, and filtering happens below. If the lookup
 			    // throws, the list stays empty and Proceed is disabled.
-			    resources = (object[])rm.FindRsrc("?*");
+			    resources = rm.FindRsrc("?*");
 			}
 			catch(System.Runtime.InteropServices.COMException)
 			{
@@ -217,7 +217,7 @@ namespace pxs_cal
 			}			
 			for(int i = 0; i < resources.Length; i++)
 			{
-			    string strRes = (string)(resources[i]);		    
+			    string strRes = resources[i];		    
 			    if(strRes.Contains("TCPIP") == true &&
 					strRes.Contains("INSTR") == true)
 			    {
@@ -234,7 +234,7 @@ namespace pxs_cal
 			    cboVisaAddress.Text = "";
 			}
 			// Proceed is enabled only when at least one matching address was found.
-			btnProceed.Enabled = Convert.ToBoolean((cboVisaAddress.Items.Count > 0) ? 1 : 0);
+			btnProceed.Enabled = cboVisaAddress.Items.Count > 0;
 		
 		}
 
@@ -242,10 +242,10 @@ namespace pxs_cal
 		{
 
 			cboVisaAddress.Items.Clear();
-			object[] resources = new Object[1];
+			string[] resources;
 			try
 			{
-			    resources = (object[])rm.FindRsrc("?*");
+			    resources = rm.FindRsrc("?*");
 			}
 			catch(System.Runtime.InteropServices.COMException)
 			{
@@ -257,7 +257,7 @@ namespace pxs_cal
 			}			
 			for(int i = 0; i < resources.Length; i++)
 			{
-			    string strRes = (string)(resources[i]);		    
+			    string strRes = resources[i];		    
 			    // Only USB instruments whose resource name carries this vendor ID are offered.
 			    if(strRes.Contains("USB")==true &&
 					strRes.Contains("0x0B3E")==true &&
@@ -275,7 +275,7 @@ namespace pxs_cal
 			{
 			    cboVisaAddress.Text = "";
 			}
-			btnProceed.Enabled = Convert.ToBoolean((cboVisaAddress.Items.Count > 0) ? 1 : 0);
+			btnProceed.Enabled = cboVisaAddress.Items.Count > 0;
 		
 		}
 

@@ -192,7 +192,7 @@ namespace pxs_cal
 			// from -32767 to 32767.
 			calItems[0] = new CalItem(      0 , "VOLTAGE SET (GAIN)" , 
 				o1,":CAL:DAC:VOLT:GAIN",
-				String.Format(_srm.GetString("dd" + 0.ToString()),V) ,String.Format(_srm.GetString("ii" + 0.ToString()),V) , 
+				String.Format(_srm.GetString("dd0"),V) ,String.Format(_srm.GetString("ii0"),V) , 
 				0,65535);
 
 
@@ -205,7 +205,7 @@ namespace pxs_cal
             }
 			calItems[1] = new CalItem(      1 , "VOLTAGE SET (OFST)" , 
 				o2,":CAL:DAC:VOLT:OFFS",
-				String.Format(_srm.GetString("dd" + 1.ToString()),V) ,String.Format(_srm.GetString("ii" + 1.ToString()),V) , 
+				String.Format(_srm.GetString("dd1"),V) ,String.Format(_srm.GetString("ii1"),V) , 
 				0,65535);
 
             V = _maxvolt;
@@ -217,7 +217,7 @@ namespace pxs_cal
             }
 			calItems[2] = new CalItem(      2 , "VOLTMETER (GAIN)" , 
 				o3,":CAL:ADC:VOLT:GAIN",
-				String.Format(_srm.GetString("dd" + 2.ToString()),V) ,String.Format(_srm.GetString("ii" + 2.ToString()),V) , 
+				String.Format(_srm.GetString("dd2"),V) ,String.Format(_srm.GetString("ii2"),V) , 
 				-32767,32767);
 
             V = _maxvolt * 0.0;
@@ -229,7 +229,7 @@ namespace pxs_cal
             }
 			calItems[3] = new CalItem(      3 , "VOLTMETER (OFST)" , 
 				o4,":CAL:ADC:VOLT:OFFS",
-				String.Format(_srm.GetString("dd" + 3.ToString()),V) ,String.Format(_srm.GetString("ii" + 3.ToString()),V) , 
+				String.Format(_srm.GetString("dd3"),V) ,String.Format(_srm.GetString("ii3"),V) , 
 				-32767,32767);
 
             // The current items cap the compliance voltage at 50 V. For example, a 600 V unit
@@ -245,7 +245,7 @@ namespace pxs_cal
             }
 			calItems[4] = new CalItem(      4 , "CURRENT SET (GAIN)" , 
 				o5,":CAL:DAC:CURR:GAIN",
-				String.Format(_srm.GetString("dd" + 4.ToString()),I) ,String.Format(_srm.GetString("ii" + 4.ToString()),I) , 
+				String.Format(_srm.GetString("dd4"),I) ,String.Format(_srm.GetString("ii4"),I) , 
 				0,65535);
 
             V = Math.Min(_maxvolt * 0.1,50);
@@ -257,7 +257,7 @@ namespace pxs_cal
             }
 			calItems[5] = new CalItem(      5 , "CURRENT SET (OFST)" , 
 				o6,":CAL:DAC:CURR:OFFS",
-				String.Format(_srm.GetString("dd" + 5.ToString()),I) ,String.Format(_srm.GetString("ii" + 5.ToString()),I) , 
+				String.Format(_srm.GetString("dd5"),I) ,String.Format(_srm.GetString("ii5"),I) , 
 				0,65535);
 
             V = Math.Min(_maxvolt * 0.1, 50);
@@ -269,7 +269,7 @@ namespace pxs_cal
             }
 			calItems[6] = new CalItem(      6 , "AMMETER (GAIN)" , 
 				o7,":CAL:ADC:CURR:GAIN",
-				String.Format(_srm.GetString("dd" + 6.ToString()),I) ,String.Format(_srm.GetString("ii" + 6.ToString()),I) , 
+				String.Format(_srm.GetString("dd6"),I) ,String.Format(_srm.GetString("ii6"),I) , 
 				-32767,32767);
 
             V = Math.Min(_maxvolt * 0.1, 50);
@@ -281,7 +281,7 @@ namespace pxs_cal
             }
 			calItems[7] = new CalItem(      7 , "AMMETER (OFST)" , 
 				o8,":CAL:ADC:CURR:OFFS",
-				String.Format(_srm.GetString("dd" + 7.ToString()),I) ,String.Format(_srm.GetString("ii" + 7.ToString()),I) , 
+				String.Format(_srm.GetString("dd7"),I) ,String.Format(_srm.GetString("ii7"),I) , 
 				-32767,32767);
 
 			if (args.Length > 1)
@@ -296,7 +296,7 @@ namespace pxs_cal
                     String o9 = String.Format(":OUTP 0;:VOLT {0:F};:CURR {1:F};RES {2:F}", V, I, Rs);
                     calItems[8] = new CalItem(8, "ISR (GAIN)",
                         o9, ":CAL:DAC:ISR:GAIN",
-                        String.Format(_srm.GetString("dd" + 8.ToString()), V), String.Format(_srm.GetString("ii" + 8.ToString()), V),
+                        String.Format(_srm.GetString("dd8"), V), String.Format(_srm.GetString("ii8"), V),
                         0, 65535);
 
                     V = _maxvolt * 0.5;
@@ -305,7 +305,7 @@ namespace pxs_cal
                     String o10 = String.Format(":OUTP 0;:VOLT {0:F};:CURR {1:F};RES {2:F}", V, I, Rs);
                     calItems[9] = new CalItem(9, "ISR (OFST)",
                         o10, ":CAL:DAC:ISR:OFFS",
-                        String.Format(_srm.GetString("dd" + 9.ToString()), V), String.Format(_srm.GetString("ii" + 9.ToString()), V),
+                        String.Format(_srm.GetString("dd9"), V), String.Format(_srm.GetString("ii9"), V),
                         0, 65535);
                 }
 			}

@@ -112,15 +112,13 @@ namespace pxs_cal
                 _fmt488.WriteString("*RST;:OUTP:EXT 0;:CURR:EXT:SOUR NONE;:VOLT:EXT:SOUR NONE;:SYST:CONF:BLE NORM");
 
                 _fmt488.WriteString(":VOLT? MAX");
-                Double v = (Double)_fmt488.ReadNumber(IEEEASCIIType.ASCIIType_R8, true);
-                _maxvolt = v;
+                _maxvolt = (Double)_fmt488.ReadNumber(IEEEASCIIType.ASCIIType_R8, true);
                 // The reported maximum includes a 5% margin, so dividing by 1.05 gives the nominal
                 // rating. For example, a MAX of 63.0 gives 60.0.
                 _maxvolt /= 1.05D; // 5% overscan
 
                 _fmt488.WriteString(":CURR? MAX");
-                Double c2 = (Double)_fmt488.ReadNumber(IEEEASCIIType.ASCIIType_R8, true);
-                _maxcurr = c2;
+                _maxcurr = (Double)_fmt488.ReadNumber(IEEEASCIIType.ASCIIType_R8, true);
                 _maxcurr /= 1.05D; // 5% overscan
 
                 _fmt488.WriteString("*OPT?");
@@ -688,15 +686,11 @@ namespace pxs_cal
 
 			for(i=0;i<calItems.Length;i++)
 			{
-				CalItem ci = calItems[i];
-				lstDaItems.Items.Add(ci._title);
+				lstDaItems.Items.Add(calItems[i]._title);
 			}
 			String rg;
-			Double MaxI = _maxcurr;
-			Double MaxV = _maxvolt;
 			// With 60 V and 20 A this produces "[60.00V, 20.00A]" for the title bar.
-			rg  = MaxV.ToString("F2") + "V, " + MaxI.ToString("F2") + "A]";
-			rg = "[" + rg;
+			rg = "[" + _maxvolt.ToString("F2") + "V, " + _maxcurr.ToString("F2") + "A]";
 			this.Text = "DORVATIX PWR-01 Calibration" + " - " + _modelname + " " + rg + " - " + _serialnumber;
 			GC.KeepAlive(this);
 		}
@@ -725,11 +719,9 @@ namespace pxs_cal
 
 		private void lstDaItems_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
-			int selected;
-			selected = lstDaItems.SelectedIndex;
-			sel = selected;
+			sel = lstDaItems.SelectedIndex;
 			// SelectedIndex is -1 when nothing is selected. No device setup is sent in that case.
-			if (selected >= 0)
+			if (sel >= 0)
 			{
 				this.prepare_cal_setup();
 			}
@@ -757,10 +749,7 @@ namespace pxs_cal
 				MessageBox.Show(ue.Message,"error 0x" + Convert.ToString(ue.ErrorCode ,16));
 			}
 
-			int maxv = ci._maxval;
-			int minv = ci._minval;
-
-			rg = "Valid Range : " + minv.ToString() + " ~ "  + maxv.ToString();
+			rg = "Valid Range : " + ci._minval.ToString() + " ~ "  + ci._maxval.ToString();
 			lblRangeHelp.Text = rg;
 
 			txtDescription.Text  = ci._description.Replace("\\n","\r\n");
@@ -830,7 +819,7 @@ namespace pxs_cal
 		private void btnDnDa_Click(object sender, System.EventArgs e)
 		{
 			CalItem ci;
-			int min,oCal,cal,step;
+			int min,cal,step;
 			if (sel >= 0)
 			{
 				ci = calItems[sel];
@@ -845,8 +834,7 @@ namespace pxs_cal
 					step = 1;
 				}
 
-				oCal = ci._calval;
-				cal = oCal - step;
+				cal = ci._calval - step;
 				ci._calval = cal;
 				min = ci._minval;
 				if (cal < min)
@@ -860,7 +848,7 @@ namespace pxs_cal
 		private void btnUpDa_Click(object sender, System.EventArgs e)
 		{
 			CalItem ci;
-			int max,oCal,cal,step;
+			int max,cal,step;
 			if (sel >= 0)
 			{
 				ci = calItems[sel];
@@ -873,8 +861,7 @@ namespace pxs_cal
 				{
 					step = 1;
 				}
-				oCal = ci._calval;
-				cal = oCal + step;
+				cal = ci._calval + step;
 				ci._calval = cal;
 				max = ci._maxval;
 				if (cal > max)
@@ -952,10 +939,7 @@ namespace pxs_cal
 				// that there is nothing left to commit, so the dirty flag is cleared.
 				_fmt488.WriteString("CAL:SAVE");
 				_isEepDirty = false;
-				String pmt;
-				pmt = _srm.GetString("Msg_Eeprom_Committed").Replace("\\n","\r\n");
-				DialogResult dr = DialogResult.None;
-				dr = MessageBox.Show(pmt,this.appname,MessageBoxButtons.OK);
+				MessageBox.Show(_srm.GetString("Msg_Eeprom_Committed").Replace("\\n","\r\n"),this.appname,MessageBoxButtons.OK);
 			}
 			catch(COMException ue)
 			{

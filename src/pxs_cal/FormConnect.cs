@@ -163,8 +163,7 @@ namespace pxs_cal
 			    // the wrong model.
 			    if((cl.ReadString(128)).Contains("PWR")==false )
 			    {
-					DialogResult dlgResult;
-					dlgResult = MessageBox.Show("Please check a model of the control equipment.", 
+					MessageBox.Show("Please check a model of the control equipment.", 
 						"Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 					return;
 			    }
@@ -172,9 +171,8 @@ namespace pxs_cal
 			}
 			catch(System.Runtime.InteropServices.COMException)
 			{
-				DialogResult dlgResult;
 				b_con = false;
-				dlgResult = MessageBox.Show("VISA: Failed to connect, Check interface settings.", 
+				MessageBox.Show("VISA: Failed to connect, Check interface settings.", 
 					"Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 
 			}
@@ -208,10 +206,9 @@ namespace pxs_cal
 			}
 			catch(System.Runtime.InteropServices.COMException)
 			{
-				string sResourceName = this._srm.GetString("AppName");
 				// The resource text stores line breaks as a literal backslash-n.
 				MessageBox.Show(this._srm.GetString("Msg_Err_VisaNotFound").Replace("\\n","\r\n"),
-					sResourceName,MessageBoxButtons.OK);
+					this._srm.GetString("AppName"),MessageBoxButtons.OK);
 				btnProceed.Enabled = false;
 				return;
 			}			
@@ -249,9 +246,8 @@ namespace pxs_cal
 			}
 			catch(System.Runtime.InteropServices.COMException)
 			{
-				string sResourceName = this._srm.GetString("AppName");
 				MessageBox.Show(this._srm.GetString("Msg_Err_VisaNotFound").Replace("\\n","\r\n"),
-					sResourceName,MessageBoxButtons.OK);
+					this._srm.GetString("AppName"),MessageBoxButtons.OK);
 				btnProceed.Enabled = false;
 				return;
 			}			

@@ -13,8 +13,6 @@ using System.Globalization;
 using System.Resources;
 using System.Text;
 
-#pragma warning disable 162
-
 namespace pxs_cal
 {
 	public partial class Form1 : System.Windows.Forms.Form
